@@ -201,6 +201,7 @@ namespace Brimeto.SCS900.Monogame3D
         {
             this.gridCoordinate = gridCoordinate;
             this.parentControl = parentControl;
+            this.parentControl.VisibleChanged += OnControlParentVisibleChanged;
             this.m_PrimarySurface = primarySurface;
             this.m_SecondarySurface = secondarySurface;
             this.m_MesuredSurface = mesuredSurface;
@@ -365,6 +366,7 @@ namespace Brimeto.SCS900.Monogame3D
 
         public void SetCurrentMapLocation(NLLocation location)
         {
+            m_CurrentMapLocation = location;
         }
 
         #region This is to show models on map.
@@ -564,7 +566,7 @@ namespace Brimeto.SCS900.Monogame3D
             m_InputHelper.LoadContent();
 
             string path = "";
-            using (System.IO.Stream cursorStream = this.GetType().Assembly.GetManifestResourceStream(path + ""))
+            using (System.IO.Stream cursorStream = this.GetType().Assembly.GetManifestResourceStream(path + "Cursor.png"))
             {
                 m_CursorTexture = Texture2D.FromStream(m_Graphic.GraphicsDevice, cursorStream);
             }
@@ -598,14 +600,14 @@ namespace Brimeto.SCS900.Monogame3D
             }
             if (m_IsPortrait)
             {
-                using (System.IO.Stream stream = this.GetType().Assembly.GetManifestResourceStream(path + ""))
+                using (System.IO.Stream stream = this.GetType().Assembly.GetManifestResourceStream(path + "MenuStripPortrait.png"))
                 {
                     _menuTexture = Texture2D.FromStream(m_Graphic.GraphicsDevice, stream);
                 }
             }
             else
             {
-                using (System.IO.Stream stream = this.GetType().Assembly.GetManifestResourceStream(path + ""))
+                using (System.IO.Stream stream = this.GetType().Assembly.GetManifestResourceStream(path + "MenuStripLandscape.png"))
                 {
                     _menuTexture = Texture2D.FromStream(m_Graphic.GraphicsDevice, stream);
                 }
