@@ -87,10 +87,13 @@ namespace Brimeto.SCS900.Monogame3D
             get { return m_SelectedIndex >= 0 ? m_Items[m_SelectedIndex].Item1 : null; }
         }
 
-        /// <summary>Whether the left button is held on one of the buttons.</summary>
+        /// <summary>
+        /// Whether the left button is still held since it pressed one of the buttons. Read live, since the
+        /// game skips the components' Update while it is true: the release is then seen by the next Update.
+        /// </summary>
         public bool IsTexurePressed()
         {
-            return m_PressedIndex >= 0;
+            return m_PressedIndex >= 0 && Mouse.GetState().LeftButton == ButtonState.Pressed;
         }
 
         public override void Update(GameTime gameTime)
