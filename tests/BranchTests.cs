@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using Brimeto.Notelib;
 using Brimeto.Notelib.Units;
 using Brimeto.SCS900.Framework.Data;
 using Xunit;
@@ -48,10 +49,27 @@ namespace Brimeto.SCS900.Monogame3D.Tests
             }).Run();
         }
 
+        /// <summary>A surface that has its extents and elevations but hands out no triangles.</summary>
+        private class NoTriangles : IDesignSurface
+        {
+            public void GetTriangles(out Dictionary<uint, NLLocation> vertices, out List<ushort> indices, out NLExtents extents)
+            {
+                vertices = null;
+                indices = null;
+                extents = new NLExtents(1000, 2100, 1100, 2000);
+            }
+
+            public void GetMinMaxElev(out double minElev, out double maxElev)
+            {
+                minElev = 100;
+                maxElev = 101;
+            }
+        }
+
         [Fact]
         public void ASurfaceWithoutTrianglesShowsNoGroundButTheToolbar()
         {
-            var view = new ViewRun(Grid((u, v) => 100 + u, false));
+            var view = new ViewRun(new NoTriangles());
             view.Wait(2).Step(() =>
             {
                 Assert.Equal(0, Count(view.Frame, c => IsGround(c) && c != Color.FromArgb(255, 0, 255), new Rectangle(20, 20, Width - ButtonWidth - 20, Height - 170)));

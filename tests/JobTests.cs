@@ -156,9 +156,9 @@ namespace Brimeto.SCS900.Monogame3D.Tests
             var view = new ViewRun(Hill());
             PictureBox surface = view.Surface;
             Control window = surface.Parent;
-            var other = new Label();
+            var other = new TextBox();
             view.Panel.Controls.Add(other);
-            view.Step(() => { other.BringToFront(); view.Engine.EnsureWindowOnTop(); })
+            view.Step(() => { other.BringToFront(); other.Focus(); view.Engine.EnsureWindowOnTop(); })
                 .Step(() =>
                 {
                     Assert.Equal(0, view.Panel.Controls.GetChildIndex(window));
