@@ -2,7 +2,6 @@
 // The window is a WinForms Form holding one drawing surface (a PictureBox); every frame of the loop is
 // Update, then Draw into the back buffer, then the back buffer shown as the surface's Image.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
@@ -203,7 +202,7 @@ namespace Microsoft.Xna.Framework
         }
     }
 
-    public class GameComponentCollection : IEnumerable<GameComponent>
+    public class GameComponentCollection
     {
         private readonly List<GameComponent> m_Components = new List<GameComponent>();
 
@@ -220,16 +219,6 @@ namespace Microsoft.Xna.Framework
         internal GameComponent[] ToArray()
         {
             return m_Components.ToArray();
-        }
-
-        public IEnumerator<GameComponent> GetEnumerator()
-        {
-            return m_Components.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

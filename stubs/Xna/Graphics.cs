@@ -159,13 +159,11 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public class Texture2D : IDisposable
     {
-        internal Texture2D(GraphicsDevice device, DrawingBitmap bitmap)
+        internal Texture2D(DrawingBitmap bitmap)
         {
-            GraphicsDevice = device;
             Bitmap = bitmap;
         }
 
-        public GraphicsDevice GraphicsDevice { get; private set; }
         internal DrawingBitmap Bitmap { get; private set; }
 
         public int Width
@@ -189,7 +187,7 @@ namespace Microsoft.Xna.Framework.Graphics
             var copy = new DrawingBitmap(bitmap.Width, bitmap.Height, PixelFormat.Format32bppArgb);
             using (var graphics = DrawingGraphics.FromImage(copy))
                 graphics.DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
-            return new Texture2D(graphicsDevice, copy);
+            return new Texture2D(copy);
         }
 
         public void Dispose()
@@ -201,7 +199,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public class RenderTarget2D : Texture2D
     {
         public RenderTarget2D(GraphicsDevice graphicsDevice, int width, int height, bool mipMap, SurfaceFormat preferredFormat, DepthFormat preferredDepthFormat)
-            : base(graphicsDevice, new DrawingBitmap(width, height, PixelFormat.Format32bppArgb))
+            : base(new DrawingBitmap(width, height, PixelFormat.Format32bppArgb))
         {
         }
     }
