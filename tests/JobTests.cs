@@ -73,10 +73,9 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         {
             var view = new ViewRun(Hill());
             int width = 0;
-            Func<int> measure = () => Span(view.Frame, 300).Item2 - Span(view.Frame, 300).Item1;
-            view.Toolbar(3).Step(() => width = measure())
-                .Drag(300, 300, 300, 260).Step(() => { Assert.True(measure() > width + 20); width = measure(); })
-                .Drag(300, 260, 300, 330).Step(() => Assert.True(measure() < width - 20))
+            view.Toolbar(3).Step(() => width = Breadth(view.Frame))
+                .Drag(300, 300, 300, 260).Step(() => { Assert.True(Breadth(view.Frame) > width + 20); width = Breadth(view.Frame); })
+                .Drag(300, 260, 300, 330).Step(() => Assert.True(Breadth(view.Frame) < width - 20))
                 .Run();
         }
 
@@ -143,10 +142,9 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         {
             var view = new ViewRun(Hill());
             int width = 0;
-            Func<int> measure = () => Span(view.Frame, 300).Item2 - Span(view.Frame, 300).Item1;
-            view.Wait(1).Step(() => width = measure())
-                .Wheel(300, 300, 4).Step(() => { Assert.True(measure() > width + 20); width = measure(); })
-                .Wheel(300, 300, -8).Step(() => Assert.True(measure() < width - 20))
+            view.Wait(1).Step(() => width = Breadth(view.Frame))
+                .Wheel(300, 300, 4).Step(() => { Assert.True(Breadth(view.Frame) > width + 20); width = Breadth(view.Frame); })
+                .Wheel(300, 300, -8).Step(() => Assert.True(Breadth(view.Frame) < width - 20))
                 .Run();
         }
 

@@ -41,23 +41,23 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         /// <summary>Low at the edges, high in the middle.</summary>
         public static ObjSurface Hill()
         {
-            return Grid((u, v) => 100 + 12 * Math.Exp(-((u - .5) * (u - .5) + (v - .5) * (v - .5)) * 6), true);
+            return Grid((u, v) => 100 + 12 * Math.Exp(-((u - .5) * (u - .5) + (v - .5) * (v - .5)) * 6));
         }
 
         /// <summary>Low in the south-west, high in the north-east.</summary>
         public static ObjSurface Slope()
         {
-            return Grid((u, v) => 90 + 8 * u + 4 * v, true);
+            return Grid((u, v) => 90 + 8 * u + 4 * v);
         }
 
-        /// <summary>A 6 x 6 grid of vertices over 100 m square, with its triangles when asked.</summary>
-        public static ObjSurface Grid(Func<double, double, double> elevation, bool triangles)
+        /// <summary>A 6 x 6 grid of vertices over 100 m square, with its triangles.</summary>
+        public static ObjSurface Grid(Func<double, double, double> elevation)
         {
             var lines = new List<string>();
             for (int j = 0; j < 6; j++)
                 for (int i = 0; i < 6; i++)
                     lines.Add(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}", 1000 + i * 20, 2000 + j * 20, elevation(i / 5d, j / 5d)));
-            for (int j = 0; j < 5 && triangles; j++)
+            for (int j = 0; j < 5; j++)
                 for (int i = 1; i < 6; i++)
                     lines.AddRange(new[] { string.Format("f {0} {1} {2}", j * 6 + i, j * 6 + i + 1, j * 6 + i + 7), string.Format("f {0} {1} {2}", j * 6 + i, j * 6 + i + 7, j * 6 + i + 6) });
             return new ObjSurface(lines);
@@ -196,6 +196,13 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         {
             var xs = Enumerable.Range(0, Width - ButtonWidth).Where(x => IsGround(frame.GetPixel(x, y))).ToList();
             return Tuple.Create(xs.First(), xs.Last());
+        }
+
+        /// <summary>How wide the ground is along the middle row.</summary>
+        public static int Breadth(Bitmap frame)
+        {
+            Tuple<int, int> span = Span(frame, Height / 2);
+            return span.Item2 - span.Item1;
         }
     }
 }
