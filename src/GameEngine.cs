@@ -360,6 +360,7 @@ namespace Brimeto.SCS900.Monogame3D
                 m_P1 = m_P2;
             }
 
+            NLGestures.CloseGestureInfoHandle(lParam);
             return true;
         }
 
@@ -1452,6 +1453,7 @@ namespace Brimeto.SCS900.Monogame3D
                     }
                 }
                 GraphicsDevice.RasterizerState = previousState;
+                wireframeState.Dispose();
             }
 
             // Models on map

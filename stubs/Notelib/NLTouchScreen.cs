@@ -57,13 +57,15 @@ namespace Brimeto.Notelib
             return true;
         }
 
-        /// <summary>Nothing is left to do for a message that reaches it.</summary>
+        /// <summary>Frees a WM_GESTURE's handle; nothing else is left to do for a message that reaches it.</summary>
         public static int DefWindowProc(IntPtr hWnd, uint msg, uint wParam, int lParam)
         {
+            if (msg == NLTouchScreen.WM_GESTURE)
+                CloseGestureInfoHandle((IntPtr)lParam);
             return 0;
         }
 
-        /// <summary>A handle for the gesture, valid while its WM_GESTURE is sent.</summary>
+        /// <summary>A handle for the gesture, valid until its listener or DefWindowProc closes it.</summary>
         internal static IntPtr Open(GESTURE_INFO info)
         {
             var handle = new IntPtr(++s_LastHandle);
@@ -71,9 +73,10 @@ namespace Brimeto.Notelib
             return handle;
         }
 
-        internal static void Close(IntPtr handle)
+        /// <summary>Frees the handle of a WM_GESTURE that its listener handled.</summary>
+        public static bool CloseGestureInfoHandle(IntPtr hGestureInfo)
         {
-            s_Gestures.Remove(handle);
+            return s_Gestures.Remove(hGestureInfo);
         }
     }
 
@@ -82,7 +85,7 @@ namespace Brimeto.Notelib
         /// <summary>NID_INTEGRATED_TOUCH | NID_READY.</summary>
         internal const int DigitizerStatus = 0x81;
 
-        private const uint WM_GESTURE = 0x119;
+        internal const uint WM_GESTURE = 0x119;
         private const uint WM_GESTURENOTIFY = 0x11A;
         private const int GID_ZOOM = 3;
         private const int GF_BEGIN = 1;
@@ -172,14 +175,7 @@ namespace Brimeto.Notelib
                 sequenceID = ++m_Sequence,
                 allArgs = (ulong)m_Distance
             });
-            try
-            {
-                NLWndProcHooker.Send(m_Window, WM_GESTURE, 0, handle.ToInt32());
-            }
-            finally
-            {
-                NLGestures.Close(handle);
-            }
+            NLWndProcHooker.Send(m_Window, WM_GESTURE, 0, handle.ToInt32());
         }
 
         /// <summary>

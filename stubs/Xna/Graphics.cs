@@ -38,10 +38,14 @@ namespace Microsoft.Xna.Framework.Graphics
         }
     }
 
-    public class RasterizerState
+    public class RasterizerState : IDisposable
     {
         public FillMode FillMode { get; set; }
         public bool MultiSampleAntiAlias { get; set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class GraphicsDevice
