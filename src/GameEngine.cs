@@ -142,14 +142,14 @@ namespace Brimeto.SCS900.Monogame3D
         /// <summary>Index of the displayed surface: 0 measured, 1 primary, 2 secondary.</summary>
         private int m_SurfaceIndex;
 
-        private List<View3D_MapObject> m_AllLLList;
+        private List<View3D_MapObject> m_MapObjects;
 
         /// <summary>
         /// Represents the models on map.
         /// </summary>
-        private List<MapModel> m_AllModelsListXApp;
+        private List<MapModel> m_MapModels;
 
-        Model m_Model;
+        Model m_RulerModel;
         Model m_CrosswalkModel;
         Model m_FireHydrantModel;
         Model m_CompassModel;
@@ -205,7 +205,7 @@ namespace Brimeto.SCS900.Monogame3D
             this.m_PrimarySurface = primarySurface;
             this.m_SecondarySurface = secondarySurface;
             this.m_MesuredSurface = mesuredSurface;
-            this.m_AllLLList = mapObjects;
+            this.m_MapObjects = mapObjects;
             this.m_MapToolbarButtonWidth = mapToolbarButtonWidth;
             this.m_Application = application;
 
@@ -377,7 +377,7 @@ namespace Brimeto.SCS900.Monogame3D
             if (models == null)
                 return null;
 
-            List<MapModel> xModelsToShowOnMap = new List<MapModel>();
+            List<MapModel> modelsToShowOnMap = new List<MapModel>();
 
             foreach (var item in models)
             {
@@ -390,8 +390,8 @@ namespace Brimeto.SCS900.Monogame3D
                 {
                     case View3D_MapObjectTypes.Ruler:
                         {
-                            currModel = m_Model;
-                            getBoundingBox(m_Model, item.Width3D, out currScale);
+                            currModel = m_RulerModel;
+                            getBoundingBox(m_RulerModel, item.Width3D, out currScale);
                             currWorldMatrix = Matrix.CreateScale(currScale) *
                                      Matrix.CreateRotationX(MathHelper.PiOver2) * Matrix.CreateTranslation(objectPositionOnMap - new Vector3(m_RulerOffsetX * currScale, m_RulerOffsetY * currScale, 0));
                         }
@@ -431,10 +431,10 @@ namespace Brimeto.SCS900.Monogame3D
                 }
 
                 if (currModel != null)
-                    xModelsToShowOnMap.Add(new MapModel(currModel, currWorldMatrix));
+                    modelsToShowOnMap.Add(new MapModel(currModel, currWorldMatrix));
             }
 
-            return xModelsToShowOnMap;
+            return modelsToShowOnMap;
         }
 
 
@@ -614,13 +614,13 @@ namespace Brimeto.SCS900.Monogame3D
                 }
             }
 
-            this.m_Model = this.Content.Load<Model>(path + "MetricRuler_B");
+            this.m_RulerModel = this.Content.Load<Model>(path + "MetricRuler_B");
             m_CrosswalkModel = Content.Load<Model>(path + "Mark_B");
             m_FireHydrantModel = Content.Load<Model>(path + "Object_FireHydrant_B");
             m_ManholeModel = Content.Load<Model>(path + "Object_Manhole_B");
             m_CompassModel = Content.Load<Model>(path + "Object_Cylinder");
 
-            this.m_AllModelsListXApp = this.PrepareModelsListToRender(this.m_AllLLList);
+            this.m_MapModels = this.PrepareModelsListToRender(this.m_MapObjects);
 
             int left = m_Graphic.PreferredBackBufferWidth - _m_panTexture.Width;
             int buttonWidth = m_MapToolbarButtonWidth;
@@ -668,8 +668,8 @@ namespace Brimeto.SCS900.Monogame3D
 
             // Primary design surface buttons
             var surfaceButtonBitmap = SCS900Bitmaps.View3DSurfaceSelectionChecked;
-            var applicationMenuItem = surfaceButtonBitmap.Strings[0];
-            var surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Item_DesignSurface, applicationMenuItem.Rectangle, applicationMenuItem.AlignmentType, applicationMenuItem.LineAlignmentType, applicationMenuItem.FontSize);
+            var buttonStringInfo = surfaceButtonBitmap.Strings[0];
+            var surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Item_DesignSurface, buttonStringInfo.Rectangle, buttonStringInfo.AlignmentType, buttonStringInfo.LineAlignmentType, buttonStringInfo.FontSize);
             var surfaceStrings = new NLSmartBitmapStringInfo[1];
             surfaceStrings[0] = surfaceStringInfo;
             using (var bitmap = new NLSmartBitmap(surfaceButtonBitmap.InternalImage, "", surfaceStrings))
@@ -686,8 +686,8 @@ namespace Brimeto.SCS900.Monogame3D
             }
 
             surfaceButtonBitmap = SCS900Bitmaps.View3DSurfaceSelectionGrayout;
-            applicationMenuItem = surfaceButtonBitmap.Strings[0];
-            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Item_DesignSurface, applicationMenuItem.Rectangle, applicationMenuItem.AlignmentType, applicationMenuItem.LineAlignmentType, applicationMenuItem.FontSize, applicationMenuItem.TextColor);
+            buttonStringInfo = surfaceButtonBitmap.Strings[0];
+            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Item_DesignSurface, buttonStringInfo.Rectangle, buttonStringInfo.AlignmentType, buttonStringInfo.LineAlignmentType, buttonStringInfo.FontSize, buttonStringInfo.TextColor);
             surfaceStrings = new NLSmartBitmapStringInfo[1];
             surfaceStrings[0] = surfaceStringInfo;
             using (var bitmap = new NLSmartBitmap(SCS900Bitmaps.View3DSurfaceSelectionGrayout.InternalImage, "", surfaceStrings))
@@ -697,8 +697,8 @@ namespace Brimeto.SCS900.Monogame3D
 
             // Secondary design surface buttons
             surfaceButtonBitmap = SCS900Bitmaps.View3DSurfaceSelectionChecked;
-            applicationMenuItem = surfaceButtonBitmap.Strings[0];
-            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Menu_SecondSurface, applicationMenuItem.Rectangle, applicationMenuItem.AlignmentType, applicationMenuItem.LineAlignmentType, applicationMenuItem.FontSize);
+            buttonStringInfo = surfaceButtonBitmap.Strings[0];
+            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Menu_SecondSurface, buttonStringInfo.Rectangle, buttonStringInfo.AlignmentType, buttonStringInfo.LineAlignmentType, buttonStringInfo.FontSize);
             surfaceStrings = new NLSmartBitmapStringInfo[1];
             surfaceStrings[0] = surfaceStringInfo;
             using (var bitmap = new NLSmartBitmap(surfaceButtonBitmap.InternalImage, "", surfaceStrings))
@@ -715,8 +715,8 @@ namespace Brimeto.SCS900.Monogame3D
             }
 
             surfaceButtonBitmap = SCS900Bitmaps.View3DSurfaceSelectionGrayout;
-            applicationMenuItem = surfaceButtonBitmap.Strings[0];
-            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Menu_SecondSurface, applicationMenuItem.Rectangle, applicationMenuItem.AlignmentType, applicationMenuItem.LineAlignmentType, applicationMenuItem.FontSize, applicationMenuItem.TextColor);
+            buttonStringInfo = surfaceButtonBitmap.Strings[0];
+            surfaceStringInfo = new NLSmartBitmapStringInfo(SCS900Strings.Menu_SecondSurface, buttonStringInfo.Rectangle, buttonStringInfo.AlignmentType, buttonStringInfo.LineAlignmentType, buttonStringInfo.FontSize, buttonStringInfo.TextColor);
             surfaceStrings = new NLSmartBitmapStringInfo[1];
             surfaceStrings[0] = surfaceStringInfo;
             using (var bitmap = new NLSmartBitmap(SCS900Bitmaps.View3DSurfaceSelectionGrayout.InternalImage, "", surfaceStrings))
@@ -871,18 +871,18 @@ namespace Brimeto.SCS900.Monogame3D
 
         void m_UIComponent_OnComponentClicked(object sender, EventArgs e)
         {
-            DesignCompEventArgs tempArgs = e as DesignCompEventArgs;
-            if (tempArgs == null)
+            DesignCompEventArgs args = e as DesignCompEventArgs;
+            if (args == null)
                 return;
 
             // Pan mode
-            if (tempArgs.SelectedIndex == 0)
+            if (args.SelectedIndex == 0)
             {
                 ResetDrag();
                 return;
             }
             // Rotate mode
-            if (tempArgs.SelectedIndex == 1)
+            if (args.SelectedIndex == 1)
             {
                 if (m_Camera != null)
                     m_Camera.Refresh();
@@ -890,29 +890,29 @@ namespace Brimeto.SCS900.Monogame3D
                 return;
             }
             // Zoom mode
-            if (tempArgs.SelectedIndex == 2)
+            if (args.SelectedIndex == 2)
             {
                 ResetDrag();
                 return;
             }
             // Reset view
-            if (tempArgs.SelectedIndex == 3)
+            if (args.SelectedIndex == 3)
             {
                 if (m_Camera != null)
                     m_Camera.ResetView();
                 return;
             }
-            if (tempArgs.SelectedIndex == 4)
+            if (args.SelectedIndex == 4)
             {
                 m_ShowWireframe = !m_ShowWireframe;
                 return;
             }
-            if (tempArgs.SelectedIndex == 5)
+            if (args.SelectedIndex == 5)
             {
                 m_ShowModels = !m_ShowModels;
                 return;
             }
-            if (tempArgs.SelectedIndex != 6)
+            if (args.SelectedIndex != 6)
                 return;
 
             // Surface selection menu
@@ -1020,10 +1020,10 @@ namespace Brimeto.SCS900.Monogame3D
 
         private void m_PressFinishOnContinedComponentMenu(object sender, EventArgs e)
         {
-            DesignCompEventArgs tempArgs = e as DesignCompEventArgs;
-            if (tempArgs == null)
+            DesignCompEventArgs args = e as DesignCompEventArgs;
+            if (args == null)
                 return;
-            __ShowSurface(tempArgs.SelectedIndex);
+            __ShowSurface(args.SelectedIndex);
             this.__ReleaseContainedComponentMenu();
         }
 
@@ -1457,9 +1457,9 @@ namespace Brimeto.SCS900.Monogame3D
             }
 
             // Models on map
-            if (m_ShowModels && m_Camera != null && m_AllModelsListXApp != null)
+            if (m_ShowModels && m_Camera != null && m_MapModels != null)
             {
-                foreach (MapModel mapModel in m_AllModelsListXApp)
+                foreach (MapModel mapModel in m_MapModels)
                 {
                     foreach (ModelMesh mesh in mapModel.Model.Meshes)
                     {
