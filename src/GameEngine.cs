@@ -318,9 +318,8 @@ namespace Brimeto.SCS900.Monogame3D
             NLWinAPI.POINT location = new NLWinAPI.POINT();
             int flags = 0;
 
-            int infoStructSize = Marshal.SizeOf(typeof(NLGestures.GESTURE_INFO));
             NLGestures.GESTURE_INFO info = new NLGestures.GESTURE_INFO();
-            info.size = infoStructSize;
+            info.size = Marshal.SizeOf(typeof(NLGestures.GESTURE_INFO));
             if (!NLGestures.GetGestureInfo(lParam, ref info))
                 return false;
 
@@ -328,7 +327,7 @@ namespace Brimeto.SCS900.Monogame3D
                 return false;
 
             m_IsTouchPressedDown = true;
-            location = new NLWinAPI.POINT((int)info.location.x, (int)info.location.y);
+            location = new NLWinAPI.POINT(info.location.x, info.location.y);
             NLWinAPI.ScreenToClient(window, ref location);
             m_TouchPoint = new Point(location.X, location.Y);
             m_CurrZoom = (int)info.allArgs;
@@ -463,7 +462,7 @@ namespace Brimeto.SCS900.Monogame3D
                     meshBB = new BoundingBox(Vector3.Min(meshBB.Value.Min, bb.Min), Vector3.Max(meshBB.Value.Max, bb.Max));
             }
             //Obtaining the object width from the meshBB
-            var objWidth = (float)Math.Abs(meshBB.Value.Max.X - meshBB.Value.Min.X);
+            var objWidth = Math.Abs(meshBB.Value.Max.X - meshBB.Value.Min.X);
             //Scale calculation of the mesh
             scaleVal = widthCM / objWidth;
             //Returning the bounding box
@@ -1208,7 +1207,7 @@ namespace Brimeto.SCS900.Monogame3D
                             double prevZoomDistMag = 1d;
                             if (m_PrevZoom != 0)
                             {
-                                prevZoomDistMag = (double)m_CurrZoom / (double)m_PrevZoom;
+                                prevZoomDistMag = (double)m_CurrZoom / m_PrevZoom;
                             }
                             Point viewCenter = new Point(m_Graphic.PreferredBackBufferWidth / 2, m_Graphic.PreferredBackBufferHeight / 2);
 
@@ -1311,8 +1310,7 @@ namespace Brimeto.SCS900.Monogame3D
 
         private DragMode GetDragMode()
         {
-            Texture2D texture = m_UIComponent.SelectedTexture;
-            if (texture == _m_panTexture)
+            if (m_UIComponent.SelectedTexture == _m_panTexture)
                 return DragMode.Pan;
             if (m_UIComponent.SelectedTexture == _m_zoomTexture)
                 return DragMode.Zoom;
@@ -1328,7 +1326,7 @@ namespace Brimeto.SCS900.Monogame3D
 
             if (current.X - previous.X != 0f)
             {
-                if (GetSurfacePoint(new Vector2(current.X, current.Y), out currentHit) &&
+                if (GetSurfacePoint(current, out currentHit) &&
                     GetSurfacePoint(new Vector2(previous.X, current.Y), out previousHit))
                 {
                     Vector3 difference = new Vector3(currentHit.Value.X - previousHit.Value.X, currentHit.Value.Y - previousHit.Value.Y, currentHit.Value.Z - previousHit.Value.Z);
@@ -1344,7 +1342,7 @@ namespace Brimeto.SCS900.Monogame3D
 
             if (current.Y - previous.Y == 0f)
                 return;
-            if (!GetSurfacePoint(new Vector2(current.X, current.Y), out currentHit))
+            if (!GetSurfacePoint(current, out currentHit))
                 return;
             if (!GetSurfacePoint(new Vector2(current.X, previous.Y), out previousHit))
                 return;
@@ -1382,7 +1380,7 @@ namespace Brimeto.SCS900.Monogame3D
             else
                 point = ray.Position + ray.Direction * (ray.Position.Z - m_LookAt.Z);
 
-            surfacePoint = new Vector3(point.X, point.Y, point.Z);
+            surfacePoint = point;
             return true;
         }
 
@@ -1485,7 +1483,7 @@ namespace Brimeto.SCS900.Monogame3D
                                                       m_IsPortrait ? m_RenderTarget.Width : m_RenderTarget.Width * 3 / 6,
                                                       m_RenderTarget.Height);
             m_SpriteBatch.Draw(m_RenderTarget,
-                               new Vector2((float)(m_IsPortrait ? m_RenderTarget.Width / 4 : 0), (float)(m_Graphic.PreferredBackBufferHeight - m_RenderTarget.Height)),
+                               new Vector2(m_IsPortrait ? m_RenderTarget.Width / 4 : 0, m_Graphic.PreferredBackBufferHeight - m_RenderTarget.Height),
                                sourceRectangle,
                                Color.White);
             if (m_CursorTexture != null)
