@@ -8,7 +8,7 @@ using static Brimeto.SCS900.Monogame3D.Tests.ViewRun;
 
 namespace Brimeto.SCS900.Monogame3D.Tests
 {
-    /// <summary>The branches the jobs rest on that no job test takes.</summary>
+    /// <summary>The branches of the view that JobTests do not take.</summary>
     public class BranchTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using static Brimeto.SCS900.Monogame3D.Tests.ViewRun;
 
 namespace Brimeto.SCS900.Monogame3D.Tests
 {
-    /// <summary>One test a job of shared/JOBS.md, through GameEngine as the example host joins it.</summary>
+    /// <summary>One test a use of the view, through GameEngine as the example host joins it.</summary>
     public class JobTests
     {
         private static readonly Color Cell = Color.FromArgb(229, 229, 229);
@@ -23,7 +23,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         public static bool IsSelected(Color c) { return c.R > 200 && c.G < 40 && c.B < 40; }
 
         [Fact]
-        public void J1_OpenShowsTheFirstSurfaceWithWireframeModelsCompassToolbarAndCursor()
+        public void OpenShowsTheFirstSurfaceWithWireframeModelsCompassToolbarAndCursor()
         {
             var view = new ViewRun(Hill(), Slope(), null, Objects());
             view.Mouse("MouseMove", 300, 200).Wait(2).Step(() =>
@@ -43,7 +43,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J2_PanDragMovesTheSurfaceWithThePointer()
+        public void PanDragMovesTheSurfaceWithThePointer()
         {
             var view = new ViewRun(Hill());
             Tuple<int, int> before = null;
@@ -54,7 +54,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J3_RotateDragOrbitsTheSurfaceCentre()
+        public void RotateDragOrbitsTheSurfaceCentre()
         {
             var view = new ViewRun(Hill());
             Tuple<int, int> before = null;
@@ -69,7 +69,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J4_ZoomDragUpComesCloserAndDownGoesAway()
+        public void ZoomDragUpComesCloserAndDownGoesAway()
         {
             var view = new ViewRun(Hill());
             int width = 0;
@@ -80,7 +80,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J5_ResetViewPaintsTheFirstViewAgain()
+        public void ResetViewPaintsTheFirstViewAgain()
         {
             var view = new ViewRun(Hill());
             Bitmap first = null;
@@ -97,7 +97,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J6_WireframeButtonHidesAndShowsTheWireframe()
+        public void WireframeButtonHidesAndShowsTheWireframe()
         {
             var view = new ViewRun(Hill());
             view.Toolbar(5).Step(() => Assert.Equal(0, Count(view.Frame, IsWire, Terrain)))
@@ -106,7 +106,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J7_ModelsButtonHidesAndShowsTheModels()
+        public void ModelsButtonHidesAndShowsTheModels()
         {
             var view = new ViewRun(Hill(), null, null, Objects());
             view.Toolbar(6).Step(() => Assert.Equal(0, Count(view.Frame, IsModel, Terrain)))
@@ -115,7 +115,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J8_SurfaceMenuPicksAPresentSurfaceAndClosesOnAClickOutside()
+        public void SurfaceMenuPicksAPresentSurfaceAndClosesOnAClickOutside()
         {
             var view = new ViewRun(Hill(), Slope());
             int left = Width - ButtonWidth - 180 + 6, top = ButtonWidth * 6 + 6;
@@ -138,7 +138,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J9_PinchSpreadZoomsInAndPinchZoomsOut()
+        public void PinchSpreadZoomsInAndPinchZoomsOut()
         {
             var view = new ViewRun(Hill());
             int width = 0;
@@ -149,7 +149,7 @@ namespace Brimeto.SCS900.Monogame3D.Tests
         }
 
         [Fact]
-        public void J10_HostCallsBringToFrontHideCloseAndDestroyTheView()
+        public void HostCallsBringToFrontHideCloseAndDestroyTheView()
         {
             var view = new ViewRun(Hill());
             PictureBox surface = view.Surface;

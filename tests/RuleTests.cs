@@ -7,7 +7,7 @@ using Tuple = Brimeto.SCS900.Monogame3D.UIDesignerComponent.MyTuple<Microsoft.Xn
 
 namespace Brimeto.SCS900.Monogame3D.Tests
 {
-    /// <summary>The rules of the camera and of the UI component that the jobs rest on.</summary>
+    /// <summary>The rules of the camera and of the UI component that the view rests on.</summary>
     public class RuleTests
     {
         /// <summary>Where the ray through the centre pixel meets the ground plane z = 0, and how far the eye is.</summary>
